@@ -290,7 +290,7 @@ namespace Lorvafen.Launcher.Core
 
                     if (!gzip)
                     {
-                        var objectHash = FileHasher.Sha256(part, ct);
+                        var objectHash = FileHasher.Sha256OfFile(part, ct);
                         if (!string.Equals(objectHash, sha256, StringComparison.Ordinal))
                         {
                             throw new ChecksumException("The object for " + destination + " has SHA-256 "
