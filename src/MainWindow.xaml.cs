@@ -18,8 +18,8 @@ namespace Lorvafen.Launcher;
 
 public partial class MainWindow : Window
 {
-    private const string WebsiteUrl = "https://www.game-portal.example";
-    private const string RegisterUrl = "https://www.game-portal.example/Account/Register";
+    private const string WebsiteUrl = "https://www.game.example";
+    private const string RegisterUrl = "https://www.game.example/Account/Register";
     private const string DiscordUrl = "https://discord.gg/example";
     private const string GameExe = "Main.exe";
 
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             case SelfUpdateAction.Blocked:
                 Fail(
                     "Este launcher es muy viejo y no se puede actualizar solo.",
-                    "Descarga el instalador nuevo en https://www.game-portal.example.");
+                    "Descarga el instalador nuevo en https://www.game.example.");
                 return false;
         }
 
@@ -304,21 +304,18 @@ public partial class MainWindow : Window
     private async Task LoadNewsAsync()
     {
         IReadOnlyList<GameNewsPost> posts;
-        if (IsHttp(_options.News, out var url))
+        try
         {
-            posts = await GameNews.GetAsync(_http, url!, _log.Write, _closing.Token);
+            posts = IsHttp(_options.News, out var url)
+                ? await GameNews.GetAsync(_http, url!, _log.Write, _closing.Token)
+                : GameNews.Parse(File.ReadAllBytes(_options.News));
         }
-        else
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException
+            or HttpRequestException or OperationCanceledException)
         {
-            try
-            {
-                posts = GameNews.Parse(File.ReadAllBytes(_options.News));
-            }
-            catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
-            {
-                _log.Write($"News: {_options.News} failed ({e.Message}). The news panel stays hidden.");
-                posts = Array.Empty<GameNewsPost>();
-            }
+            // An unreachable news host, as in offline play, or its timeout hides the panel as a bad file does.
+            _log.Write($"News: {_options.News} failed ({e.Message}). The news panel stays hidden.");
+            posts = Array.Empty<GameNewsPost>();
         }
 
         GameNotes.Children.Clear();

@@ -72,7 +72,7 @@ namespace Lorvafen.Launcher
     {
         public string InstallDir { get; private set; } = Path.GetDirectoryName(Program.ExePath);
         public string Manifest { get; private set; } = Program.DefaultManifestUrl;
-        public string News { get; private set; } = "https://news.example/api/news/latest?count=5";
+        public string News { get; private set; } = GameNews.DefaultUrl;
         public bool JustUpdated { get; private set; }
         public bool RemoveClient { get; private set; }
         public bool NoGame { get; private set; }
@@ -124,7 +124,7 @@ namespace Lorvafen.Launcher
                 args += " --dir " + Quote(InstallDir);
             if (Manifest != Program.DefaultManifestUrl)
                 args += " --manifest " + Quote(Manifest);
-            if (News != "https://news.example/api/news/latest?count=5")
+            if (News != GameNews.DefaultUrl)
                 args += " --news " + Quote(News);
             if (NoGame)
                 args += " --no-game";

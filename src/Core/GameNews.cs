@@ -26,6 +26,13 @@ public sealed class GameNewsPost
     [DataMember(Name = "date")] public string Date { get; set; } = "";
     [DataMember(Name = "summary")] public string Summary { get; set; } = "";
     [DataMember(Name = "url")] public string Url { get; set; } = "";
+
+    // The serializer runs no initializers, so the defaults above are set again before a post is read.
+    [OnDeserializing]
+    private void SetDefaults(StreamingContext context)
+    {
+        Slug = Title = Category = CategoryLabel = Date = Summary = Url = "";
+    }
 }
 
 public static class GameNews
