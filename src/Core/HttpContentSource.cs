@@ -84,11 +84,12 @@ public sealed class HttpContentSource : IContentSource
     {
         Uri uri = new Uri(_baseUri, objectPath);
 
-        long existing = File.Exists(partFile) ? new FileInfo(partFile).Length : 0;
+        bool hasPart = File.Exists(partFile);
+        long existing = hasPart ? new FileInfo(partFile).Length : 0;
         // A part file that exists and is as long as the object is taken as finished and reported in
         // full; with none, even an empty object is requested. One longer than the object cannot be
         // resumed and is started again from zero.
-        if (existing >= size && File.Exists(partFile))
+        if (hasPart && existing >= size)
         {
             if (existing == size)
             {
