@@ -66,6 +66,19 @@ public sealed class ClientUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task RetriesADownloadThatTimedOut()
+    {
+        _client.Write("Main.exe", "game 1");
+        Publisher.Publish(_client.Root, _published.Root);
+        CountingSource source = new CountingSource(new FolderContentSource(ManifestFile)) { TimeOuts = 1 };
+
+        await Publisher.UpdateAsync(Updater(source));
+
+        Assert.Equal(2, source.Fetched.Count);
+        Assert.Equal("game 1", _install.Read("Main.exe"));
+    }
+
+    [Fact]
     public async Task RepairFindsChangedBytesThatThePlainCheckTakesFromTheCache()
     {
         _client.Write("Main.exe", "game 1");
@@ -162,7 +175,10 @@ public sealed class ClientUpdaterTests : IDisposable
         Assert.Contains(_log, line => line.Contains("hashes all files again"));
     }
 
-    /// <summary>Records each object the updater asks for, to see that shared bytes are fetched once.</summary>
+    /// <summary>
+    /// Records each object the updater asks for, to see that shared bytes are fetched once; the first
+    /// TimeOuts requests end as HttpClient ends one that its own timer cancels.
+    /// </summary>
     private sealed class CountingSource : IContentSource
     {
         private readonly IContentSource _inner;
@@ -170,6 +186,8 @@ public sealed class ClientUpdaterTests : IDisposable
         public CountingSource(IContentSource inner) => _inner = inner;
 
         public List<string> Fetched { get; } = new List<string>();
+
+        public int TimeOuts { get; set; }
 
         public string Description => _inner.Description;
 
@@ -180,6 +198,10 @@ public sealed class ClientUpdaterTests : IDisposable
             lock (Fetched)
             {
                 Fetched.Add(objectPath);
+                if (Fetched.Count <= TimeOuts)
+                {
+                    throw new TaskCanceledException("The request timed out.");
+                }
             }
 
             return _inner.DownloadAsync(objectPath, size, partFile, onBytes, ct);

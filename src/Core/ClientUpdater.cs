@@ -315,7 +315,7 @@ namespace Lorvafen.Launcher.Core
                     }
                     return;
                 }
-                catch (OperationCanceledException) { FileOps.DeleteIfExists(part); throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { FileOps.DeleteIfExists(part); throw; }
                 catch (Exception e) when (attempt < ClientUpdater.MaxAttempts && ClientUpdater.IsTransient(e))
                 {
                     last = e;
