@@ -172,7 +172,20 @@ public partial class MainWindow : Window
         catch (Exception e) when (IsNetworkError(e))
         {
             _log.Write($"Download error: {e}");
-            await OfflineAsync("Se cortó la conexión. Pulsa Actualizar para seguir donde quedó.");
+            // The catches beside this one never see what the offline check throws, so it is handled
+            // here, as they would.
+            try
+            {
+                await OfflineAsync("Se cortó la conexión. Pulsa Actualizar para seguir donde quedó.");
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+            }
+            catch (Exception offline)
+            {
+                _log.Write($"Error: {offline}");
+                Fail(PlayerMessage(offline), "Detalle en .launcher\\launcher.log");
+            }
         }
         catch (Exception e)
         {
