@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 
@@ -26,9 +27,11 @@ public sealed class DiskLocalFiles : ILocalFiles
     public string HashOf(string path, CancellationToken ct)
     {
         FileInfo info = new FileInfo(ManifestPath.ToLocal(_root, path));
+        long size = info.Length;
+        DateTime lastWriteUtc = info.LastWriteTimeUtc;
         // When the cache is ignored, the file is still hashed and the new hash is stored, which
         // refreshes the cache.
-        if (!_ignoreCache && _cache.TryGet(path, info.Length, info.LastWriteTimeUtc, out string cached))
+        if (!_ignoreCache && _cache.TryGet(path, size, lastWriteUtc, out string cached))
         {
             return cached;
         }
@@ -36,7 +39,7 @@ public sealed class DiskLocalFiles : ILocalFiles
         string hash = FileHasher.Sha256OfFile(info.FullName, ct);
         // The file's length and write time are read before hashing. A write during hashing changes
         // them, so the next TryGet misses and the file is hashed again.
-        _cache.Set(path, info.Length, info.LastWriteTimeUtc, hash);
+        _cache.Set(path, size, lastWriteUtc, hash);
         return hash;
     }
 }
