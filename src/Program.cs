@@ -142,10 +142,10 @@ namespace Lorvafen.Launcher
 
         private static string Quote(string value)
         {
-            // Trailing backslashes are dropped because a backslash before the closing quote would
-            // escape it under the Windows argument rules, gluing the next argument onto this one.
-            // A root such as C:\ becomes "C:", which names the current folder on that drive.
-            return "\"" + value.TrimEnd('\\') + "\"";
+            // Trailing backslashes are doubled because a single backslash before the closing quote
+            // would escape it under the Windows argument rules, gluing the next argument onto this
+            // one; doubled, they stand for themselves, so a root such as C:\ stays C:\.
+            return "\"" + value + value.Substring(value.TrimEnd('\\').Length) + "\"";
         }
     }
 
