@@ -259,9 +259,9 @@ namespace Lorvafen.Launcher.Core
             Exception last = null;
             // Attempts run 1 to 3; the last attempt is not caught by the retry filter, so its
             // error propagates as it is.
-            for (var attempt = 1; attempt <= ClientUpdater.MaxAttempts; attempt++)
+            for (var attempt = 1; attempt <= MaxAttempts; attempt++)
             {
-                var part = destination + ClientUpdater.PartSuffix;
+                var part = destination + PartSuffix;
                 // Bytes of a failed attempt are taken back from the total.
                 var counted = 0L;
                 try
@@ -301,7 +301,7 @@ namespace Lorvafen.Launcher.Core
                     // Unpacking goes to a second temporary file, which then replaces the destination.
                     if (gzip)
                     {
-                        var unpacked = destination + ClientUpdater.UnpackedSuffix;
+                        var unpacked = destination + UnpackedSuffix;
                         // Unpack reports a bad archive, size or hash as a message instead of
                         // throwing, so the .part file is deleted before the failure is raised.
                         var failure = Unpack(part, unpacked, sha256, size, ct);
@@ -316,11 +316,11 @@ namespace Lorvafen.Launcher.Core
                     return;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { FileOps.DeleteIfExists(part); throw; }
-                catch (Exception e) when (attempt < ClientUpdater.MaxAttempts && ClientUpdater.IsTransient(e))
+                catch (Exception e) when (attempt < MaxAttempts && IsTransient(e))
                 {
                     last = e;
                     // Names the object, not the destination.
-                    _log("Download " + attempt + "/" + ClientUpdater.MaxAttempts + " for " + objectPath + " failed (" + e.Message + "); retrying.");
+                    _log("Download " + attempt + "/" + MaxAttempts + " for " + objectPath + " failed (" + e.Message + "); retrying.");
                     FileOps.DeleteIfExists(part);
                     onBytes(-counted);
                     // Back-off grows with the attempt: 500 ms after the first failure, 1000 ms
@@ -410,7 +410,7 @@ namespace Lorvafen.Launcher.Core
                 if (ManifestPath.IsProtected(path) || ManifestPath.IsLauncherOwned(path)) continue;
                 var local = ManifestPath.ToLocal(Root, path);
                 // .part and .unpacked.part too: both hold this file's bytes.
-                foreach (var leftover in new[] { local, local + ClientUpdater.PartSuffix, local + ClientUpdater.UnpackedSuffix })
+                foreach (var leftover in new[] { local, local + PartSuffix, local + UnpackedSuffix })
                 {
                     if (File.Exists(leftover))
                     {
