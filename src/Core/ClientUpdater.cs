@@ -189,10 +189,9 @@ namespace Lorvafen.Launcher.Core
                     }
                 }
 
-                Task[] workers;
                 // At most four workers, but never more than the number of files, and at least one
                 // so an empty plan still runs the normal path to the end.
-                workers = Enumerable.Range(0, Math.Min(ParallelDownloads, Math.Max(filesTotal, 1)))
+                var workers = Enumerable.Range(0, Math.Min(ParallelDownloads, Math.Max(filesTotal, 1)))
                     .Select(_ => Task.Run(async () =>
                     {
                         try { await Worker().ConfigureAwait(false); }
